@@ -187,7 +187,7 @@ namespace SydaRia
             if (!view || !view.IsValid() || sender != view.GetZDO().GetOwner() || token == 0) return;
             CompletionAudio.Cancel(CompletionAudio.Key(GetInstanceID(), token));
             // The local session is torn down only for its own token and only before commit.
-            if (token == session.Token && stage.State != SeatedCompletion.Phase.None && stage.State != SeatedCompletion.Phase.Committed) { stage.Cancel(); session.Cancel(); FinishSeat(); }
+            if (token == session.Token && stage.State != SeatedCompletion.Phase.Idle && stage.State != SeatedCompletion.Phase.Committed) { stage.Cancel(); session.Cancel(); FinishSeat(); }
         }
         internal void NotifyLaunchScream(long sessionToken, ZDOID playerId, float force)
         {
