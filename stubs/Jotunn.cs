@@ -20,15 +20,13 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, VersionCheckOnly, EveryoneMustHaveMod }
-    public enum VersionStrictness { None, Major, Minor, Patch }
+    public enum CompatibilityLevel { NotEnforced = 0, EveryoneMustHaveMod = 2 }
+    public enum VersionStrictness { None = 0, Patch = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { EnforceModOnClients = enforceMod; EnforceSameVersion = enforceVersion; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion) { }
     }
 }
 
@@ -64,11 +62,10 @@ namespace Jotunn.Entities
         public GameObject PiecePrefab { get; }
         /// <summary>The prefab's Piece component (added when the prefab has none).</summary>
         public Piece Piece { get; }
-        public bool FixReference { get; }
         public PieceConfig Config { get; }
         public CustomPiece(GameObject piecePrefab, bool fixReference, PieceConfig pieceConfig)
         {
-            PiecePrefab = piecePrefab; FixReference = fixReference; Config = pieceConfig;
+            PiecePrefab = piecePrefab; Config = pieceConfig;
             Piece = piecePrefab.GetComponent<Piece>();
             if (!Piece) Piece = piecePrefab.AddComponent<Piece>();
         }
@@ -149,7 +146,6 @@ namespace Jotunn.Managers
             }
             Piece piece = customPiece.Piece;
             if (cfg.Name != null) piece.m_name = cfg.Name;
-            if (cfg.Description != null) piece.m_description = cfg.Description;
             if (cfg.Usage != null && cfg.Usage.Length > 0) piece.m_category = cfg.Usage[0];
             piece.m_craftingStation = station;
             piece.m_resources = resources.ToArray();

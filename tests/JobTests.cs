@@ -106,7 +106,7 @@ namespace SydaRia.Tests
         }
 
         [Fact]
-        public void Use_is_refused_without_food_while_occupied_or_out_of_range()
+        public void Use_is_refused_without_food_while_occupied_in_another_ward_or_out_of_range()
         {
             using var w = new World();
             w.Place(foods: 0);
@@ -117,7 +117,12 @@ namespace SydaRia.Tests
             other.AttachStart(w.Throne.GetComponent<Chair>().m_attachPoint, null, false, false, false, "attach_throne", Vector3.forward, null);
             w.Use();
             Assert.Contains("[Center] The throne is occupied.", w.Log);
-            other.AttachStop();
+            Object.DestroyImmediate(other.gameObject);
+            PrivateArea ward = new GameObject("ward").AddComponent<PrivateArea>();
+            ward.m_owner = ZNet.GetUID() + 1;
+            w.Use();
+            Assert.False(w.Player.IsAttached());
+            Object.DestroyImmediate(ward.gameObject);
             w.Player.transform.position = new Vector3(0, 0, 3);
             w.Use();
             Assert.False(w.Player.IsAttached());
@@ -149,6 +154,7 @@ namespace SydaRia.Tests
             Assert.Single(Messages, m => w.Log.Contains("[Center] " + m));
             Assert.Contains("endDSP=", w.Log);
             Assert.Equal(3, Regex.Matches(w.Log, "RRFlush gas burst=").Count);
+            Assert.Contains("RRFlush cloud spawn check: particles=36; rendererReady=True", w.Log);
             Assert.True(Vector3.Distance(w.Player.transform.position, new Vector3(0, 0, 1.05f)) < 0.05f);
             Assert.Equal(0, w.SeatZdo.GetLong("rrflush_uid"));
         }
@@ -188,12 +194,12 @@ namespace SydaRia.Tests
         [Fact]
         public void Launch_follows_the_throne_forward_with_continuous_collisions_restored_after()
         {
-            using var w = new World(Settings(100));
+            using var w = new World(Settings(100) + "LaunchAngle = 20\n");
             w.Place();
             w.Use();
             Rigidbody body = w.Player.GetComponent<Rigidbody>();
             w.RunUntil(() => w.Player.GetComponent<LaunchCollisionMonitor>());
-            Assert.Contains("requested=(0.000, 65.365, 283.129)", w.Log);
+            Assert.Contains("requested=(0.000, 99.383, 273.052)", w.Log);
             Assert.Equal(CollisionDetectionMode.ContinuousDynamic, body.collisionDetectionMode);
             w.RunUntilDone();
             Assert.Equal(CollisionDetectionMode.Discrete, body.collisionDetectionMode);
@@ -222,13 +228,15 @@ namespace SydaRia.Tests
         [Fact]
         public void A_settled_landing_plays_the_victory_toot_and_puff()
         {
-            using var w = new World(Settings(8));
+            using var w = new World(Settings(60, false));
             w.Place();
             w.Use();
             w.RunUntilDone();
+            Assert.Contains("RRImpact native launch fall damage disabled", w.Log);
             Assert.Contains("RRLaunch end: reason=landed", w.Log);
             Assert.Contains("RRVictory settled alive flight", w.Log);
             Assert.Contains("sound=True; cloud=True", w.Log);
+            Assert.Contains("RRFlush cloud spawn check: particles=10;", w.Log);
             Assert.Equal(100f, w.Player.GetHealth());
         }
 
@@ -301,16 +309,19 @@ namespace SydaRia.Tests
         public void A_cancelled_sequence_is_broadcast_and_stops_its_audio_and_gas()
         {
             using var w = new World();
-            w.Place();
-            w.Use();
-            w.RunUntil(() => World.Named("SydaRia_completion").Any());
+            w.Place(foods: 0);
+            ZNetView view = w.Throne.GetComponent<ZNetView>();
+            w.SeatZdo.Set("rrflush_uid", ZNet.GetUID());
+            w.SeatZdo.Set("rrflush_ticket", 31L);
+            view.InvokeRPC(ZNetView.Everybody, "RRFlush_Effects", 31L, false);
+            Engine.Run(0.5f);
             AudioSource fart = World.Named("SydaRia_completion").Single().GetComponent<AudioSource>();
             Assert.True(fart.isPlaying);
-            w.Use();
+            view.InvokeRPC("RRFlush_CancelSequence", 31L);
             Engine.RunFrame();
             Assert.False(fart.isPlaying);
             Assert.Empty(World.Named("SydaRia_completion"));
-            Assert.NotEqual(0, w.SeatZdo.GetLong("rrflush_cancelled"));
+            Assert.Equal(31L, w.SeatZdo.GetLong("rrflush_cancelled"));
         }
 
         [Fact]
@@ -322,6 +333,7 @@ namespace SydaRia.Tests
             Engine.Run(1f);
             Object.Destroy(w.Host);
             Engine.RunFrame();
+            Assert.False(w.Player.IsAttached());
             foreach (MethodBase method in Patched) Assert.DoesNotContain(Plugin.Guid, Harmony.GetPatchInfo(method)?.Owners ?? Enumerable.Empty<string>());
             w.RunUntilDone();
             Assert.False(w.Player.IsAttached());

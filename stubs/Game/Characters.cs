@@ -15,7 +15,7 @@ public class Character : MonoBehaviour
     protected Rigidbody body;
     private CapsuleCollider capsule;
     private ZNetView view;
-    private float health, maxHealth;
+    private float health;
     private bool dead, onGround, touched;
     private Vector3 touchPoint;
     private float maxAirAltitude = float.NegativeInfinity, jumpTime = float.NegativeInfinity;
@@ -23,11 +23,11 @@ public class Character : MonoBehaviour
     private void Awake()
     {
         body = GetComponent<Rigidbody>(); capsule = GetComponent<CapsuleCollider>(); view = GetComponent<ZNetView>();
-        health = maxHealth = m_health;
+        health = m_health;
     }
 
     public float GetHealth() => health;
-    protected void SetMaxHealth(float max) { maxHealth = max; health = Math.Min(health, max); }
+    protected void SetMaxHealth(float max) { health = Math.Min(health, max); }
     public bool IsDead() => dead;
     public bool IsOnGround() => onGround;
     public virtual bool IsAttached() => false;
@@ -212,6 +212,6 @@ public class HitData
 /// <summary>The on-screen messages; here they are printed, e.g. "[Center] text".</summary>
 public static class MessageHud
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     internal static void ShowMessage(MessageType type, string text) => Console.WriteLine("[" + type + "] " + text);
 }

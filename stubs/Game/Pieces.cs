@@ -47,7 +47,7 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
     }
 
-    public string m_name = "", m_description = "", m_category;
+    public string m_name = "", m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 }
@@ -60,13 +60,7 @@ public class PieceTable : MonoBehaviour
 
 public class ItemDrop : MonoBehaviour
 {
-    public class ItemData
-    {
-        public class SharedData { public string m_name = ""; }
-        public SharedData m_shared = new SharedData();
-    }
-
-    public ItemData m_itemData = new ItemData();
+    public class ItemData { }
 }
 
 public class CraftingStation : MonoBehaviour

@@ -57,11 +57,11 @@ public static class Game
         benchBox.center = new Vector3(0f, 0.5f, 0f); benchBox.size = new Vector3(2f, 1f, 1f);
         scene.AddPrefab(bench);
 
-        foreach ((string name, string itemName) in new[] { ("Wood", "$item_wood"), ("FineWood", "$item_finewood") })
+        foreach (string name in new[] { "Wood", "FineWood" })
         {
             GameObject item = Prefab(name, 0);
             item.AddComponent<ZNetView>();
-            item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = itemName;
+            item.AddComponent<ItemDrop>();
             scene.AddPrefab(item);
         }
         scene.AddPrefab(Prefab("_HammerPieceTable", 0).AddComponent<PieceTable>().gameObject);
@@ -118,7 +118,6 @@ namespace SoftReferenceableAssets
         public bool Equals(AssetID other) => high == other.high && low == other.low;
         public override bool Equals(object other) => other is AssetID a && Equals(a);
         public override int GetHashCode() => HashCode.Combine(high, low);
-        public override string ToString() => high.ToString("x16") + low.ToString("x16");
     }
 
     /// <summary>The game's assets that can be loaded by id.</summary>

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public sealed class AudioClip : Object
     {
@@ -122,8 +122,8 @@ namespace UnityEngine.Audio
         internal AudioMixer(string name, params string[] groupNames)
         {
             this.name = name;
-            groups.Add(new AudioMixerGroup("Master", this));
-            foreach (string group in groupNames) if (group != "Master") groups.Add(new AudioMixerGroup("Master/" + group, this));
+            groups.Add(new AudioMixerGroup("Master"));
+            foreach (string group in groupNames) if (group != "Master") groups.Add(new AudioMixerGroup("Master/" + group));
         }
 
         /// <summary>The groups whose path contains subPath, ignoring case ("" matches all).</summary>
@@ -134,7 +134,6 @@ namespace UnityEngine.Audio
     public sealed class AudioMixerGroup : Object
     {
         internal readonly string path;
-        public AudioMixer audioMixer { get; }
-        internal AudioMixerGroup(string path, AudioMixer mixer) { this.path = path; name = path.Substring(path.LastIndexOf('/') + 1); audioMixer = mixer; }
+        internal AudioMixerGroup(string path) { this.path = path; name = path.Substring(path.LastIndexOf('/') + 1); }
     }
 }

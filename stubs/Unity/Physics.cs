@@ -7,10 +7,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    /// <summary>UseGlobal is taken as Collide, the global default (queries hit triggers).</summary>
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic }
+    public enum RigidbodyInterpolation { None }
+    /// <summary>UseGlobal is taken as the global default: queries hit triggers.</summary>
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public abstract class Collider : Component
     {
@@ -96,7 +96,7 @@ namespace UnityEngine
         public Vector3 normal;
         /// <summary>The gap between the shapes, negative when they overlap.</summary>
         public float separation;
-        public Collider thisCollider, otherCollider;
+        public Collider otherCollider;
     }
 
     public class Collision
@@ -145,23 +145,15 @@ namespace UnityEngine
         private const float ContactOffset = 0.01f;
         /// <summary>Coulomb friction of the default material, so that a sliding body comes to rest.</summary>
         private const float Friction = 0.6f;
-        private static readonly bool[] ignoredLayers = new bool[32 * 32];
-        private static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool autoSyncTransforms { get; set; }
         /// <summary>Nothing to do: shapes and bodies are always read from the transforms themselves.</summary>
         public static void SyncTransforms() { }
 
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) => ignoredLayers[layer1 * 32 + layer2] = ignoredLayers[layer2 * 32 + layer1] = ignore;
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers[layer1 * 32 + layer2];
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            if (ignore) ignoredPairs.Add(Pair(collider1, collider2)); else ignoredPairs.Remove(Pair(collider1, collider2));
-        }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => ignoredPairs.Contains(Pair(collider1, collider2));
-        private static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
-        private static bool Ignored(Collider a, Collider b) => GetIgnoreLayerCollision(a.gameObject.layer, b.gameObject.layer) || GetIgnoreCollision(a, b);
+        /// <summary>Nothing here ignores a layer pair or a collider pair: every pair collides.</summary>
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false;
+        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => false;
 
         // ---- Queries ----
 
@@ -249,8 +241,6 @@ namespace UnityEngine
             }
             Shape[] shapes = new Shape[others.Count]; Bounds[] boxes = new Bounds[others.Count];
             for (int j = 0; j < others.Count; j++) { shapes[j] = others[j].shape; boxes[j] = shapes[j].Aabb(); }
-            bool[,] pairs = new bool[own.Count, others.Count];
-            for (int i = 0; i < own.Count; i++) for (int j = 0; j < others.Count; j++) pairs[i, j] = !Ignored(own[i], others[j]);
 
             Vector3 move = v * dt;
             if (rb.collisionDetectionMode == CollisionDetectionMode.Discrete || own.Count == 0) rb.transform.position += move;
@@ -265,7 +255,7 @@ namespace UnityEngine
                     {
                         Shape s = own[i].shape; Bounds swept = Union(s.Aabb(), s.Moved(move).Aabb());
                         for (int j = 0; j < others.Count; j++)
-                            if (pairs[i, j] && Near(swept, boxes[j], ContactOffset) && Cast(s, dir, first, shapes[j], out float d, out Separation hit) && d < first) { first = d; normal = hit.normal; }
+                            if (Near(swept, boxes[j], ContactOffset) && Cast(s, dir, first, shapes[j], out float d, out Separation hit) && d < first) { first = d; normal = hit.normal; }
                     }
                     rb.transform.position += dir * first;
                     if (normal == Vector3.zero) break;
@@ -282,7 +272,7 @@ namespace UnityEngine
                     for (int j = 0; j < others.Count; j++)
                     {
                         Shape s = own[i].shape;
-                        if (!pairs[i, j] || !Near(s.Aabb(), boxes[j], 0f)) continue;
+                        if (!Near(s.Aabb(), boxes[j], 0f)) continue;
                         Separation sep = Separate(s, shapes[j]);
                         if (sep.distance < 0f) { rb.transform.position += sep.normal * -sep.distance; pushed = true; }
                     }
@@ -295,11 +285,11 @@ namespace UnityEngine
                 for (int j = 0; j < others.Count; j++)
                 {
                     Shape s = own[i].shape;
-                    if (!pairs[i, j] || !Near(s.Aabb(), boxes[j], ContactOffset)) continue;
+                    if (!Near(s.Aabb(), boxes[j], ContactOffset)) continue;
                     Separation sep = Separate(s, shapes[j]);
                     if (sep.distance >= ContactOffset) continue;
                     if (!touched.TryGetValue(others[j], out List<ContactPoint> list)) touched[others[j]] = list = new List<ContactPoint>();
-                    list.Add(new ContactPoint { point = sep.point, normal = sep.normal, separation = sep.distance, thisCollider = own[i], otherCollider = others[j] });
+                    list.Add(new ContactPoint { point = sep.point, normal = sep.normal, separation = sep.distance, otherCollider = others[j] });
                     Rigidbody ob = others[j].attachedRigidbody;
                     Vector3 relative = v - (ob ? ob.velocity : Vector3.zero);
                     float approach = Vector3.Dot(relative, sep.normal);

@@ -6,9 +6,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
     public enum TextureFormat { RGBA32 = 4 }
 
     /// <summary>An engine component: nothing is simulated per frame, its state is worked out from the clock when read.</summary>
@@ -23,7 +23,7 @@ namespace UnityEngine
         internal int maxParticles = 1000;
         internal ParticleSystemSimulationSpace simulationSpace;
         internal ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
-        internal MinMaxGradient startColor = Color.white, colorOverLifetimeColor = Color.white;
+        internal MinMaxGradient startColor, colorOverLifetimeColor;
         internal MinMaxCurve startLifetime = 5f, startSize = 1f, startSpeed = 5f, gravityModifier = 0f;
 
         public MainModule main => new MainModule(this);
@@ -66,7 +66,7 @@ namespace UnityEngine
             foreach (ParticleSystem p in Systems(withChildren)) if (!p.isPlaying) { p.playing = true; p.playStart = Time.timeAsDouble; }
         }
 
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem p in Systems(withChildren))
             {
@@ -144,47 +144,34 @@ namespace UnityEngine
             private readonly bool between;
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public MinMaxCurve(float constant) { between = false; constantMin = 0f; constantMax = constant; }
             public MinMaxCurve(float min, float max) { between = true; constantMin = min; constantMax = max; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
             internal float Sample() => between ? constantMin + (constantMax - constantMin) * (float)random.NextDouble() : constantMax;
         }
 
+        /// <summary>Nothing reads a particle's color here, so the color or gradient is not kept.</summary>
         public struct MinMaxGradient
         {
-            public Color color { get; set; }
-            public Gradient gradient { get; set; }
-            public MinMaxGradient(Color color) { this.color = color; gradient = null; }
-            public MinMaxGradient(Gradient gradient) { color = default; this.gradient = gradient; }
-            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
-            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+            public static implicit operator MinMaxGradient(Color color) => default;
+            public static implicit operator MinMaxGradient(Gradient gradient) => default;
         }
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-        public GradientColorKey(Color color, float time) { this.color = color; this.time = time; }
+        public GradientColorKey(Color color, float time) { }
     }
 
     public struct GradientAlphaKey
     {
-        public float alpha;
-        public float time;
-        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+        public GradientAlphaKey(float alpha, float time) { }
     }
 
+    /// <summary>Nothing is drawn, so the keys are not kept.</summary>
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
-        public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
-        {
-            this.colorKeys = (GradientColorKey[])colorKeys.Clone();
-            this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
-        }
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { }
     }
 
     public class Renderer : Component
@@ -206,30 +193,23 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Holds the values a shader would read; values for properties the shader lacks are ignored.</summary>
+    /// <summary>Holds the values a shader would read; values for properties the shader lacks are ignored. Tags and keywords are not kept.</summary>
     public class Material : Object
     {
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        private readonly Dictionary<string, string> tags = new Dictionary<string, string>();
-        private readonly HashSet<string> keywords = new HashSet<string>();
         private int queue = -1;
         public Shader shader { get; set; }
         public Material(Shader shader) { this.shader = shader; }
         /// <summary>-1 (the default) means the shader's queue, Geometry for these shaders.</summary>
         public int renderQueue { get => queue >= 0 ? queue : (int)Rendering.RenderQueue.Geometry; set => queue = value; }
         public Texture mainTexture { get => Get<Texture>("_MainTex"); set => Set("_MainTex", value); }
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => tags.TryGetValue(tag, out string v) ? v : defaultValue;
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void SetOverrideTag(string tag, string val) { }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
         public bool HasProperty(string name) => shader && shader.properties.Contains(name);
         public void SetFloat(string name, float value) => Set(name, value);
         public void SetInt(string name, int value) => Set(name, (float)value);
         public void SetColor(string name, Color value) => Set(name, value);
-        public float GetFloat(string name) => Get<float>(name);
-        public int GetInt(string name) => (int)Get<float>(name);
-        public Color GetColor(string name) => Get<Color>(name);
         private void Set(string name, object value) { if (HasProperty(name)) values[name] = value; }
         private T Get<T>(string name) => values.TryGetValue(name, out object v) && v is T t ? t : default;
     }
@@ -241,31 +221,21 @@ namespace UnityEngine
         protected Texture() { }
     }
 
+    /// <summary>Nothing reads the pixels here, so they are not kept; SetPixels only checks their number.</summary>
     public sealed class Texture2D : Texture
     {
-        private readonly Color[] pixels;
-        /// <summary>What Apply last handed to the (absent) GPU.</summary>
-        internal Color[] uploaded;
-        public TextureFormat format { get; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
-        {
-            this.width = width; this.height = height; this.format = format;
-            pixels = new Color[width * height];
-        }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
         public void SetPixels(Color[] colors)
         {
-            if (colors.Length != pixels.Length) { Debug.LogError("SetPixels called with invalid number of pixels in the array"); return; }
-            Array.Copy(colors, pixels, pixels.Length);
+            if (colors.Length != width * height) Debug.LogError("SetPixels called with invalid number of pixels in the array");
         }
-        public void Apply() => uploaded = (Color[])pixels.Clone();
-        /// <summary>Coordinates outside the texture repeat, as with the default wrap mode.</summary>
-        public Color GetPixel(int x, int y) => pixels[(y % height + height) % height * width + (x % width + width) % width];
+        public void Apply() { }
     }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum BlendOp { Add = 0, Subtract = 1, ReverseSubtract = 2, Min = 3, Max = 4 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum BlendMode { Zero = 0, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum BlendOp { Add = 0 }
+    public enum RenderQueue { Geometry = 2000, Transparent = 3000 }
 }
