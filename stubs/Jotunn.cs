@@ -146,6 +146,7 @@ namespace Jotunn.Managers
             }
             Piece piece = customPiece.Piece;
             if (cfg.Name != null) piece.m_name = cfg.Name;
+            if (cfg.Description != null) piece.m_description = cfg.Description;
             if (cfg.Usage != null && cfg.Usage.Length > 0) piece.m_category = cfg.Usage[0];
             piece.m_craftingStation = station;
             piece.m_resources = resources.ToArray();

@@ -43,6 +43,7 @@ namespace SydaRia.Tests
             GameObject prefab = Assert.Single(PieceManager.Instance.GetPieceTable("Hammer").m_pieces);
             Piece piece = prefab.GetComponent<Piece>();
             Assert.Equal(("SydaRia_Throne", "The Porcelain Throne", "Furniture", "piece_workbench"), (prefab.name, piece.m_name, piece.m_category, piece.m_craftingStation.name));
+            Assert.Equal("Answer nature's call. Sit for a moment to clear active food. Stand up to cancel.", piece.m_description);
             Assert.Equal(new[] { "Wood 10 0 True", "FineWood 2 0 True" }, piece.m_resources.Select(r => $"{r.m_resItem.name} {r.m_amount} {r.m_amountPerLevel} {r.m_recover}"));
             RoyalFlushSeat seat = prefab.GetComponent<RoyalFlushSeat>();
             Assert.Same(seat, prefab.GetComponent<Chair>());

@@ -47,7 +47,7 @@ public class Piece : MonoBehaviour
         public bool m_recover = true;
     }
 
-    public string m_name = "", m_category;
+    public string m_name = "", m_description = "", m_category;
     public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
 }
