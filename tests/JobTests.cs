@@ -19,11 +19,7 @@ namespace SydaRia.Tests
             typeof(Player).GetMethod("AttachStop"), typeof(Player).GetMethod("OnJump"),
             typeof(Character).GetMethod("Damage"), typeof(Character).GetMethod("UpdateGroundContact", BindingFlags.Instance | BindingFlags.NonPublic),
         };
-        private static readonly string[] Messages =
-        {
-            "You feel strangely lighter. Odin looks away in disgust.", "You have made an offering to the All-Farter.", "The gods have witnessed your shame.",
-            "Valhalla trembles. Your bowels are empty.", "A great burden has been lifted.", "You feel empty inside.",
-        };
+        private static readonly string[] Messages = FixedGameplay.CompletionMessages.Split('|');
         private const string Cancelled = "[Center] Interaction cancelled or exit unverified. Food preserved.";
 
         private static string Settings(float force, bool damage = true) => "[Effects]\nEjectionForce = " + force + "\nFlightDamage = " + (damage ? "true" : "false") + "\n";
