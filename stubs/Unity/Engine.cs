@@ -136,19 +136,15 @@ namespace UnityEngine
     {
         private static double now;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float deltaTime => fixedDeltaTime;
         public static float time => (float)now;
         public static double timeAsDouble => now;
         public static float unscaledTime => (float)now;
         public static double fixedTimeAsDouble => now;
-        public static int frameCount { get; private set; }
-        internal static void Advance() { now += Math.Round(fixedDeltaTime, 6); frameCount++; }
+        internal static void Advance() { now += Math.Round(fixedDeltaTime, 6); }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }

@@ -14,9 +14,7 @@ namespace UnityEngine
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
-        public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => (float)Math.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -85,19 +83,14 @@ namespace UnityEngine
             Vector3 t = Vector3.Cross(u, v) * 2f;
             return v + t * q.w + Vector3.Cross(u, t);
         }
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     public static class Mathf
     {
-        public const float Deg2Rad = (float)(Math.PI / 180d);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static float Min(float a, float b) => Math.Min(a, b);
         public static float Abs(float f) => Math.Abs(f);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-        public static float Clamp(float value, float min, float max) => Math.Max(min, Math.Min(max, value));
-        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
     }
 
     public struct Bounds
@@ -117,7 +110,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public static class Random
@@ -126,7 +118,6 @@ namespace UnityEngine
         public static void InitState(int seed) { source = new System.Random(seed); }
         /// <summary>min inclusive, max exclusive, as Unity's int overload.</summary>
         public static int Range(int min, int max) => max <= min ? min : source.Next(min, max);
-        public static float Range(float min, float max) => min + (float)source.NextDouble() * (max - min);
         /// <summary>0 to 1, both inclusive.</summary>
         public static float value => (float)(source.Next(0, 16777217) / 16777216d);
     }

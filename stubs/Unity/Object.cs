@@ -64,7 +64,6 @@ namespace UnityEngine
             Engine.objects.Add(this);
         }
         internal bool IsPrefab { get { Transform t = transform; while (t.parent != null) t = t.parent; return t.gameObject.keptAside; } }
-        public GameObject gameObject => this;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -169,7 +168,7 @@ namespace UnityEngine
         private Vector3 local;
         private Quaternion localRot = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent { get => parentTransform; set => SetParent(value, true); }
+        public Transform parent => parentTransform;
         public Vector3 localPosition { get => local; set => local = value; }
         public Quaternion localRotation { get => localRot; set => localRot = value; }
         public Vector3 position
@@ -185,7 +184,6 @@ namespace UnityEngine
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 InverseTransformPoint(Vector3 point)
         {
@@ -193,7 +191,6 @@ namespace UnityEngine
             return new Vector3(s.x == 0f ? 0f : p.x / s.x, s.y == 0f ? 0f : p.y / s.y, s.z == 0f ? 0f : p.z / s.z);
         }
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true; return false; }
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 p = position; Quaternion r = rotation;
@@ -202,7 +199,5 @@ namespace UnityEngine
             if (newParent != null) newParent.children.Add(this);
             if (worldPositionStays) { position = p; rotation = r; }
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
     }
 }
