@@ -218,8 +218,8 @@ namespace SydaRia
                 return;
             }
             // The drain window after the clip also counts as active, so the scream cannot overlap
-            // the tail of the fart.
-            bool fartActive = fart && (fart.isPlaying || AudioSettings.dspTime < fartEnd || PlaybackStatus() == Readiness.Waiting);
+            // the tail of the fart; a failed playback keeps the scream withheld until the timeout.
+            bool fartActive = fart && (fart.isPlaying || AudioSettings.dspTime < fartEnd || PlaybackStatus() != Readiness.Ready);
             // The scream needs a player from Request, and TryStart lets it fire at most once.
             if (player && order.TryStart(fartActive, false))
             {
