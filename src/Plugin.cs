@@ -76,7 +76,7 @@ namespace SydaRia
         /// 10 Wood and 2 FineWood, with no per-level amount; the true flag marks them as
         /// recoverable.
         /// </summary>
-        private static RequirementConfig[] Requirements() { return new[] { new RequirementConfig("Wood", 10, 0, true), new RequirementConfig("FineWood", 2, 0, true) }; }
+        private static RequirementConfig[] Requirements() { return new[] { new RequirementConfig("Wood", FixedGameplay.WoodCost, 0, true), new RequirementConfig("FineWood", FixedGameplay.FineWoodCost, 0, true) }; }
 
         internal static void ClearLocalFood(Player player)
         {
@@ -89,7 +89,7 @@ namespace SydaRia
             player.ClearFood(); UpdateFood.Invoke(player, new object[] { 0f, true });
             // Empty entries are dropped after trimming, which is why the next line guards against
             // an empty array.
-            string[] messages = "You feel strangely lighter. Odin looks away in disgust.|You have made an offering to the All-Farter.|The gods have witnessed your shame.|Valhalla trembles. Your bowels are empty.|A great burden has been lifted.|You feel empty inside.".Split('|').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
+            string[] messages = FixedGameplay.CompletionMessages.Split('|').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
             // The int overload of Random.Range excludes the upper bound, so the index stays within
             // 0..Length-1.
             if (messages.Length > 0) player.Message(MessageHud.MessageType.Center, messages[UnityEngine.Random.Range(0, messages.Length)]);

@@ -114,7 +114,7 @@ namespace SydaRia
             if (LeaseRules.Held(now, sender, token, zdo.GetLong(Occupant, 0), zdo.GetLong(Ticket, 0), zdo.GetLong(Expires, 0))) return;
             // A refusal is a grant of 0 seconds. OnGrant treats seconds <= 0 as cancel.
             if (!LeaseRules.Available(now, zdo.GetLong(Occupant, 0), zdo.GetLong(Expires, 0)) || IsInUse()) { view.InvokeRPC(sender, GrantRpc, token, 0f); return; }
-            float duration = 4.0f;
+            float duration = FixedGameplay.InteractionDurationSeconds;
             if (float.IsNaN(duration) || float.IsInfinity(duration)) return;
             // The expiry is at least 3 s, plus the constant, plus 8 s. With duration 4 that is 4 +
             // 6.048 + 8, about 18.05 s of lease.

@@ -547,7 +547,7 @@ namespace SydaRia
             {
                 var samples = ScreamRecording.Create();
                 // Mono, 44100 Hz, one frame per sample.
-                var generated = AudioClip.Create("SydaRia_launch_scream", samples.Length, 1, 44100, false);
+                var generated = AudioClip.Create("SydaRia_launch_scream", samples.Length, 1, ScreamRecording.Rate, false);
                 try
                 {
                     var setData = typeof(AudioClip).GetMethod("SetData", new[] { typeof(float[]), typeof(int) });

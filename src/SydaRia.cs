@@ -315,7 +315,7 @@ namespace SydaRia
             if (!fart)
             {
                 var samples = FartRecording.Create();
-                var clip = AudioClip.Create("SydaRia_Performer_recording", samples.Length, 1, 44100, false);
+                var clip = AudioClip.Create("SydaRia_Performer_recording", samples.Length, 1, FartRecording.Rate, false);
                 // AudioClip.SetData has float[] and NativeArray<float>
                 // overloads. A NativeArray implicitly converts to float[],
                 // so Type.GetMethod throws AmbiguousMatchException and no
