@@ -31,7 +31,7 @@ internal static class ExitPlacement
         Vector3 lossy = cap.transform.lossyScale; float radius = cap.radius * Mathf.Max(Mathf.Abs(lossy.x), Mathf.Abs(lossy.z)); float height = Mathf.Max(cap.height * Mathf.Abs(lossy.y), radius * 2f);
         // Capsule centre relative to the player pivot, turned into the seat's orientation so the
         // probe matches how the player faces after detaching.
-        Vector3 localCenter = cap.transform.TransformPoint(cap.center) - player.transform.position; Vector3 localRot = seat.m_attachPoint.rotation * Quaternion.Inverse(player.transform.rotation) * localCenter;
+        Vector3 localCenter = cap.transform.TransformPoint(cap.center) - player.transform.position; Vector3 centerOffset = seat.m_attachPoint.rotation * Quaternion.Inverse(player.transform.rotation) * localCenter;
         Vector3 forward = Vector3.ProjectOnPlane(seat.m_attachPoint.forward, Vector3.up).normalized;
         // A seat forward pointing straight up or down projects to zero length, so the search is
         // rejected rather than probing in no direction.
@@ -72,7 +72,7 @@ internal static class ExitPlacement
             if (hit.rigidbody && !hit.rigidbody.isKinematic) continue;
             // Reach is checked again because fitting to the floor can move the capsule away from
             // the planned target.
-            if (!ExitGeometry.CapsuleAtFloor(hit.point, hit.normal, seat.transform.position.y, localRot, height, radius, out Vector3 final, out Vector3 bottom, out Vector3 top) || !ExitGeometry.InReach(current, final)) continue;
+            if (!ExitGeometry.CapsuleAtFloor(hit.point, hit.normal, seat.transform.position.y, centerOffset, height, radius, out Vector3 final, out Vector3 bottom, out Vector3 top) || !ExitGeometry.InReach(current, final)) continue;
             // The extra 0.02 radius rejects spots where the player would end up touching other
             // geometry.
             bool blocked = false; foreach (Collider c in Physics.OverlapCapsule(bottom, top, radius + .02f, ~4, QueryTriggerInteraction.Ignore)) if (c && !c.transform.IsChildOf(player.transform)) { blocked = true; break; }

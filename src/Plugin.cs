@@ -62,7 +62,7 @@ namespace SydaRia
             throne = PrefabManager.Instance.CreateClonedPrefab(PrefabName, vanilla);
             Chair source = throne.GetComponent<Chair>();
             if (!source.m_attachPoint) throw new NotSupportedException("Vanilla throne has no seating attachment.");
-            UnityEngine.Transform attach = source.m_attachPoint; UnityEngine.Vector3 detach = source.m_detachOffset; string anim = source.m_attachAnimation; float use = source.m_useDistance; float hover = source.m_hoverOffset;
+            Transform attach = source.m_attachPoint; Vector3 detach = source.m_detachOffset; string anim = source.m_attachAnimation; float use = source.m_useDistance; float hover = source.m_hoverOffset;
             // DestroyImmediate leaves the clone with only RoyalFlushSeat as its Chair. Otherwise
             // GetComponent<Chair> could return either component.
             UnityEngine.Object.DestroyImmediate(source);

@@ -334,7 +334,7 @@ namespace SydaRia
             float observedNormal = impacts.NormalSpeed;
             bool landing = impacts.Landing || nativeGrounded;
             // Resolve runs every step so per-step state resets even when no damage follows.
-            float h = impacts.Resolve(nativeGrounded);
+            float damage = impacts.Resolve(nativeGrounded);
             if (landing && !landingLogged)
             {
                 landingLogged = true;
@@ -342,7 +342,7 @@ namespace SydaRia
                     + flightDamageEnabled + "; normalSpeed=" + observedNormal);
             }
             // A landing step yields no custom damage; that case is left to native fall handling.
-            if (h <= 0f || !CanImpact()) return;
+            if (damage <= 0f || !CanImpact()) return;
             if (!flightDamageEnabled)
             {
                 if (!damageSuppressionLogged)
@@ -356,7 +356,7 @@ namespace SydaRia
 
             // Blunt impact that cannot be blocked or dodged and adds no push or stagger.
             var hit = new HitData();
-            hit.m_damage.m_blunt = h;
+            hit.m_damage.m_blunt = damage;
             hit.m_hitType = HitData.HitType.Impact;
             hit.m_point = impactPoint;
             hit.m_dir = impactNormal;
@@ -379,7 +379,7 @@ namespace SydaRia
                     + impactRelative.magnitude.ToString("F3") + "; normalSpeed="
                     + observedNormal.ToString("F3") + "; normal=" + impactNormal.ToString("F3")
                     + "; preStep=" + preStepVelocity.ToString("F3") + "; requestedBlunt="
-                    + h.ToString("F3") + "; hpBefore=" + before + "; hpAfter=" + after
+                    + damage.ToString("F3") + "; hpBefore=" + before + "; hpAfter=" + after
                     + "; observedLoss=" + Mathf.Max(0f, before - after) + "; native modifiers apply; no retry.");
             }
             catch (System.Exception e)
@@ -602,7 +602,7 @@ namespace SydaRia
         /// <summary>
         /// Per-thread, so each thread keeps its own stack of scopes.
         /// </summary>
-        [System.ThreadStaticAttribute]
+        [System.ThreadStatic]
         private static NativeFallObservation current;
         private readonly NativeFallObservation previous;
         private readonly Player player;

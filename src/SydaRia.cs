@@ -184,7 +184,7 @@ namespace SydaRia
                 // Clip length in DSP seconds is samples / frequency / pitch, so 88200 samples at
                 // 44100 Hz and pitch 1 end 2.0 s from now. The 0.01 floor keeps a zero or negative
                 // pitch from dividing by zero or giving an end in the past.
-                item.fartEnd = AudioSettings.dspTime + source.clip.samples / (double)source.clip.frequency / Math.Max(0.01, (double)source.pitch);
+                item.fartEnd = AudioSettings.dspTime + source.clip.samples / (double)source.clip.frequency / Math.Max(0.01, source.pitch);
                 item.lastSample = source.timeSamples;
                 // Safety deadline starts only when the confirmed DSP end exists.
                 item.expires = Math.Max(item.expires, item.fartEnd + item.drainSeconds + 5.0);
@@ -283,9 +283,8 @@ namespace SydaRia
             go.transform.position = position + Vector3.up * 0.45f;
             active++;
             go.AddComponent<PresentationLifetime>();
-            // The object is destroyed after 9.398436 s, since that is the larger of the two
-            // values.
-            UnityEngine.Object.Destroy(go, Mathf.Max(5.0f, 9.398436f));
+            // The object is destroyed after 9.398436 s.
+            UnityEngine.Object.Destroy(go, 9.398436f);
             EffectPlayback.Run(
                 sound,
                 Plugin.GreenCloud.Value,
